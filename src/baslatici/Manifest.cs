@@ -203,4 +203,29 @@ namespace PriraZo
 			return y;
 		}
 	}
+
+	/// <summary>Yama listesindeki bir dosya; Tur: 'N' normal, 'T' bir kez kurulur, 'B' başlatıcının kendisi.</summary>
+	public class Dosya
+	{
+		public char Tur;
+		public string Yol;
+		public long Boyut;
+		public string Sha;
+		public List<Parca> Parcalar = new List<Parca>();
+	}
+
+	/// <summary>Bir dosya parçası: özeti, boyu ve sıkıştırılmış boyu.</summary>
+	public class Parca
+	{
+		public string Sha;
+		public int Boy;
+		public int GzBoy;
+	}
+
+	/// <summary>Oyuncuya iletisi gösterilen yama hatası.</summary>
+	public class YamaHatasi : Exception
+	{
+		public YamaHatasi(string ileti) : base(ileti) { }
+		public YamaHatasi(string ileti, Exception ic) : base(ileti, ic) { }
+	}
 }
