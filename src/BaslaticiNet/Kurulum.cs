@@ -48,7 +48,7 @@ namespace PriraZo
         // null = vazgeçildi.
         public static string Sor(string simdiki)
         {
-            string varsayilan = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\", "Torlavia");
+            string varsayilan = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory != "" ? Environment.SystemDirectory : simdiki) ?? "C:\\", "Torlavia");
             using (KurulumPenceresi p = new KurulumPenceresi(varsayilan))
             {
                 if (p.ShowDialog() != DialogResult.OK) return null;
@@ -118,7 +118,7 @@ namespace PriraZo
             };
             kisayol.Text = "Masaüstüne kısayol oluştur"; kisayol.Checked = true; kisayol.AutoSize = true; kisayol.Location = new Point(22, 122);
 
-            Button kur = new Button { Text = "KUR", Location = new Point(300, 152), Width = 98, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(150, 20, 28), DialogResult = DialogResult.OK };
+            Button kur = new Button { Text = "KUR", Location = new Point(300, 152), Width = 98, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(150, 20, 28) };
             Button vaz = new Button { Text = "Vazgeç", Location = new Point(404, 152), Width = 94, Height = 32, FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.Cancel };
             Controls.AddRange(new Control[] { baslik, bilgi, yol, degistir, kisayol, kur, vaz });
             AcceptButton = kur; CancelButton = vaz;
@@ -129,6 +129,8 @@ namespace PriraZo
                     MessageBox.Show(this, "Geçerli bir klasör seç.", "Torlavia");
                     DialogResult = DialogResult.None;
                 }
+                // Mono, düğmenin kendi DialogResult'ı ile pencereyi hemen kapatır; bu yüzden burada verilir.
+                else DialogResult = DialogResult.OK;
             };
         }
     }

@@ -44,7 +44,8 @@ namespace PriraZo
             string dir = Path.GetDirectoryName(self);
             Kendini.EskiyiTemizle(self);
 
-            YamaKaynagi kaynak = new HttpKaynagi(Ayarlar.Tabanlar);
+            string tabanArg = ArgDegeri(args, "--taban");
+            YamaKaynagi kaynak = new HttpKaynagi(tabanArg != null ? tabanArg.Split(',') : Ayarlar.Tabanlar);
             string klasorArg = ArgDegeri(args, "--kaynak");
             if (klasorArg != null) kaynak = new KlasorKaynagi(klasorArg);
 

@@ -124,7 +124,7 @@ namespace PriraZo
 		{
 			try
 			{
-				using (var rsa = new RSACng())
+				using (var rsa = RSA.Create())
 				{
 					rsa.ImportParameters(anahtar);
 					return rsa.VerifyData(veri, imza, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
