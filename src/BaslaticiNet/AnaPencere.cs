@@ -44,11 +44,11 @@ namespace PriraZo
             Label surum = new Label { Text = "Başlatıcı " + Surumler.Baslatici, AutoSize = true, Location = new Point(520, 24) };
             tarih.AutoSize = true; tarih.Location = new Point(22, 56);
             haber.Multiline = true; haber.ReadOnly = true; haber.ScrollBars = ScrollBars.Vertical;
-            haber.Location = new Point(22, 82); haber.Size = new Size(596, 190);
+            haber.Location = new Point(22, 82); haber.Size = new Size(596, 176);
             haber.BackColor = Color.FromArgb(30, 28, 38); haber.ForeColor = Color.White; haber.BorderStyle = BorderStyle.FixedSingle;
-            site.Text = "Web sitesi"; site.Location = new Point(22, 282); site.AutoSize = true; site.LinkColor = altin; site.Visible = false;
-            discord.Text = "Discord"; discord.Location = new Point(140, 282); discord.AutoSize = true; discord.LinkColor = altin; discord.Visible = false;
-            durumYazisi.Location = new Point(22, 312); durumYazisi.Size = new Size(596, 24); durumYazisi.AutoEllipsis = true;
+            site.Text = "Web sitesi"; site.Location = new Point(22, 266); site.AutoSize = true; site.LinkColor = altin; site.Visible = false;
+            discord.Text = "Discord"; discord.Location = new Point(140, 266); discord.AutoSize = true; discord.LinkColor = altin; discord.Visible = false;
+            durumYazisi.Location = new Point(22, 292); durumYazisi.Size = new Size(596, 44); durumYazisi.AutoEllipsis = true;
             cubuk.Location = new Point(22, 340); cubuk.Size = new Size(596, 18); cubuk.Maximum = 1000;
 
             onar.Text = "Onar"; onar.Location = new Point(22, 372); onar.Width = 94; onar.Height = 34; onar.FlatStyle = FlatStyle.Flat;
