@@ -21,7 +21,7 @@ namespace PriraZo
 			{
 				return new RSAParameters
 				{
-					Modulus = System.Convert.FromBase64String(Program.ArgDegeri(Program.Argumanlar, "--anahtar") ?? Mod),
+					Modulus = System.Convert.FromBase64String(Mod),
 					Exponent = new byte[] { 1, 0, 1 }
 				};
 			}

@@ -27,7 +27,7 @@ namespace YamaYapici
             return 0;
         }
 
-        // Ağacı yapar ve açık anahtarın modülünü base64 olarak döndürür (--anahtar için).
+        // Ağacı yapar ve açık anahtarın modülünü base64 olarak döndürür (testler onu Esitleyici'ye verir).
         public static string Yap(string oyun, string cikis, int surum, string ekDosyasi)
         {
             oyun = Path.GetFullPath(oyun).TrimEnd(Path.DirectorySeparatorChar);

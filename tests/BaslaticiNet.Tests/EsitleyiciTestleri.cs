@@ -3,19 +3,21 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
 namespace PriraZo.Testler
 {
-    // Yama ağaçlarını yerine geçen sunucu (stubs/YamaYapici) kendi anahtarıyla yapar; başlatıcı
-    // onu ana pencere gibi --anahtar ve --kaynak ile okur.
+    // Yama ağaçlarını yerine geçen sunucu (stubs/YamaYapici) kendi anahtarıyla yapar; testler
+    // o anahtarı Esitleyici'ye kendileri verir, başlatıcı yalnız yerleşik anahtara güvenir.
     public class EsitleyiciTestleri
     {
         private readonly string kok = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string oyun, kurulu;
         private readonly byte[] pak = new byte[150000];
         private Durum son;
+        private string modul;
 
         public EsitleyiciTestleri()
         {
@@ -33,8 +35,9 @@ namespace PriraZo.Testler
             string ekDosyasi = Path.Combine(kok, "ek.txt");
             File.WriteAllText(ekDosyasi, ek);
             string agac = Path.Combine(kok, "agac");
-            Program.Argumanlar = new[] { "--kaynak", agac, "--anahtar", YamaYapici.Program.Yap(oyun, agac, surum, ekDosyasi) };
-            var e = new Esitleyici(kurulu, new KlasorKaynagi(Program.ArgDegeri(Program.Argumanlar, "--kaynak")), Anahtar.Parametreler);
+            modul = YamaYapici.Program.Yap(oyun, agac, surum, ekDosyasi);
+            var anahtar = new RSAParameters { Modulus = Convert.FromBase64String(modul), Exponent = new byte[] { 1, 0, 1 } };
+            var e = new Esitleyici(kurulu, new KlasorKaynagi(agac), anahtar);
             e.Bildir = d => son = d;
             return e;
         }
@@ -87,6 +90,12 @@ namespace PriraZo.Testler
             Esitleyici e = Yayinla(4);
             string liste = Path.Combine(kok, "agac", "guncel", "manifest.txt");
             File.WriteAllText(liste, File.ReadAllText(liste).Replace("SURUM\t4", "SURUM\t9"));
+            Assert.Contains("imzası tutmuyor", Assert.Throws<YamaHatasi>(() => e.ManifestAl()).Message);
+
+            // Başlatıcıya verilen --anahtar yerleşik anahtarın yerine geçmez.
+            Yayinla(4);
+            Program.Argumanlar = new[] { "--anahtar", modul };
+            e = new Esitleyici(kurulu, new KlasorKaynagi(Path.Combine(kok, "agac")), Anahtar.Parametreler);
             Assert.Contains("imzası tutmuyor", Assert.Throws<YamaHatasi>(() => e.ManifestAl()).Message);
 
             e = Yayinla(4);
