@@ -66,7 +66,7 @@ namespace PriraZo
             try
             {
                 Directory.CreateDirectory(hedefDizin);
-                string hedef = Path.Combine(hedefDizin, "Torlavia.exe");
+                string hedef = Path.Combine(hedefDizin, Ayarlar.VarsayilanExeAdi);
                 if (!string.Equals(Path.GetFullPath(hedef), Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase))
                     File.Copy(exe, hedef, true);
                 if (KisayolIste) Kisayol.Olustur(hedef, hedefDizin);

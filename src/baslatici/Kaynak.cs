@@ -53,7 +53,7 @@ namespace PriraZo
 			r.AllowAutoRedirect = false;
 			r.Timeout = 20000;
 			r.ReadWriteTimeout = 60000;
-			r.UserAgent = "PriraZo/1.0";
+			r.UserAgent = "PriraZo/" + Surumler.Baslatici;
 			r.AutomaticDecompression = DecompressionMethods.None;
 			r.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
 			using (var cevap = (HttpWebResponse)r.GetResponse())
