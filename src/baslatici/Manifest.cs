@@ -32,8 +32,8 @@ namespace PriraZo
 			string[] satirlar = new UTF8Encoding(false, true).GetString(veri).Split('\n');
 			if (satirlar.Length < 3 || satirlar[0] != "MYTH2YAMA\t1")
 				throw new YamaHatasi("Yama listesi tanınmadı.");
-			Dosya geri = null;
-			int kanGeri = 0;
+			Dosya sonDosya = null;
+			int kalanParca = 0;
 			bool sonGordu = false;
 			for (int i = 1; i < satirlar.Length; i++)
 			{
@@ -43,23 +43,23 @@ namespace PriraZo
 				if (sonGordu)
 					throw new YamaHatasi("Yama listesi bozuk (SON'dan sonra satır).");
 				string[] p = s.Split('\t');
-				if (kanGeri > 0)
+				if (kalanParca > 0)
 				{
 					if (p[0] != "C" || p.Length != 4)
 						throw new YamaHatasi("Yama listesi bozuk (parça).");
-					var h = new Parca
+					var parca = new Parca
 					{
 						Sha = ShaDenetle(p[1]),
 						Boy = SayiInt(p[2]),
 						GzBoy = SayiInt(p[3])
 					};
-					if (h.Boy <= 0 || h.Boy > m.ParcaBoyu
-					    || h.GzBoy <= 0 || h.GzBoy > m.ParcaBoyu + m.ParcaBoyu / 8 + 65536)
+					if (parca.Boy <= 0 || parca.Boy > m.ParcaBoyu
+					    || parca.GzBoy <= 0 || parca.GzBoy > m.ParcaBoyu + m.ParcaBoyu / 8 + 65536)
 						throw new YamaHatasi("Yama listesi bozuk (parça boyu).");
-					geri.Parcalar.Add(h);
-					kanGeri--;
-					if (kanGeri == 0)
-						ParcalariDenetle(geri, m.ParcaBoyu);
+					sonDosya.Parcalar.Add(parca);
+					kalanParca--;
+					if (kalanParca == 0)
+						ParcalariDenetle(sonDosya, m.ParcaBoyu);
 					continue;
 				}
 				switch (p[0])
@@ -95,20 +95,20 @@ namespace PriraZo
 							throw new YamaHatasi("Yama listesi bozuk (dosya).");
 						if (m.ParcaBoyu == 0)
 							throw new YamaHatasi("Yama listesi bozuk (P yok).");
-						geri = new Dosya
+						sonDosya = new Dosya
 						{
 							Tur = p[1][0],
 							Yol = YolDenetle(p[2]),
 							Boyut = SayiLong(p[3]),
 							Sha = ShaDenetle(p[4])
 						};
-						kanGeri = SayiInt(p[5]);
-						long beklenen = geri.Boyut == 0
+						kalanParca = SayiInt(p[5]);
+						long beklenen = sonDosya.Boyut == 0
 							? 0
-							: (geri.Boyut + m.ParcaBoyu - 1) / m.ParcaBoyu;
-						if (kanGeri != beklenen)
+							: (sonDosya.Boyut + m.ParcaBoyu - 1) / m.ParcaBoyu;
+						if (kalanParca != beklenen)
 							throw new YamaHatasi("Yama listesi bozuk (parça sayısı).");
-						m.Dosyalar.Add(geri);
+						m.Dosyalar.Add(sonDosya);
 						break;
 					case "S":
 						m.Silinecek.Add(YolDenetle(p[1]));
@@ -123,7 +123,7 @@ namespace PriraZo
 						break;
 				}
 			}
-			if (!sonGordu || kanGeri != 0)
+			if (!sonGordu || kalanParca != 0)
 				throw new YamaHatasi("Yama listesi yarım indi.");
 			if (m.Surum <= 0)
 				throw new YamaHatasi("Yama listesinde sürüm yok.");
