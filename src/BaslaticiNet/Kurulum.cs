@@ -108,11 +108,10 @@ namespace PriraZo
             Button degistir = new Button { Text = "Değiştir...", Location = new Point(392, 82), Width = 106, Height = 28, FlatStyle = FlatStyle.Flat };
             degistir.Click += delegate
             {
-                FolderBrowserDialog f = new FolderBrowserDialog();
-                f.Description = "Torlavia'nin kurulacağı klasörü seç";
-                f.ShowNewFolderButton = true;
-                using (f)
+                using (FolderBrowserDialog f = new FolderBrowserDialog())
                 {
+                    f.Description = "Torlavia'nin kurulacağı klasörü seç";
+                    f.ShowNewFolderButton = true;
                     if (f.ShowDialog(this) == DialogResult.OK) yol.Text = f.SelectedPath;
                 }
             };
